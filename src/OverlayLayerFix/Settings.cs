@@ -14,7 +14,7 @@ namespace OverlayLayerFix
     }
 
     /// <summary>Central config access, populated once in Init during Awake.</summary>
-    static class Settings
+    static partial class Settings
     {
         /// <summary>Fired whenever any setting changes, so the patcher can
         /// re-push materials and force a rebuild.</summary>
@@ -39,7 +39,6 @@ namespace OverlayLayerFix
         /// These shortcuts read the entry on every call; using them before Init throws.
         /// </summary>
         public static Scope Scope => ScopeEntry.Value;
-        public static bool FixShells => FixShellsEntry.Value;
 
         /// <summary>How far scaled shell meshes expand along their normals.
         /// Zero keeps the mesh size vanilla gave them.</summary>
@@ -50,7 +49,6 @@ namespace OverlayLayerFix
         /// <summary>How far the mask lifts the silhouette toward the camera so
         /// the model cannot win the depth tie at the shell edges.</summary>
         public static float Pull => PullEntry.Value;
-        public static bool FixCloak => FixCloakEntry.Value;
         public static float BiasFactor => BiasFactorEntry.Value;
         public static float BiasUnits => BiasUnitsEntry.Value;
 
