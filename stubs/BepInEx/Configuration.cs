@@ -31,9 +31,9 @@ namespace BepInEx.Configuration
             ConfigEntryBase existing = entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
             if (existing != null) { return (ConfigEntry<T>)existing; }
 
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue,
+            T value = saved.TryGetValue((section, key), out string text) ? (T)ConfigEntryBase.Parse(text, typeof(T), defaultValue) : defaultValue;
+            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, value,
                                            configDescription ?? new ConfigDescription(string.Empty));
-            if (saved.TryGetValue((section, key), out string text)) { entry.SetSerializedValue(text); }
             entries.Add(entry);
             Save();
             return entry;
@@ -142,15 +142,17 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => Serialize(BoxedValue);
 
-        /// <summary>A value that does not parse keeps the current one, as a hand-edited typo should.</summary>
-        public void SetSerializedValue(string value)
+        /// <summary>A value that does not parse gives the fallback, as a hand-edited typo should.</summary>
+        internal static object Parse(string text, Type type, object fallback)
         {
             try
             {
-                BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, value, true)
-                           : Convert.ChangeType(value, SettingType, CultureInfo.InvariantCulture);
+                return type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
             }
-            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is InvalidCastException || ex is OverflowException) { }
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is InvalidCastException || ex is OverflowException)
+            {
+                return fallback;
+            }
         }
 
         /// <summary>Enums by name, numbers in the invariant culture.</summary>
@@ -164,8 +166,9 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, description, defaultValue) => value = Hold(defaultValue);
+        /// <summary>Starts at the saved value, held to the range, without saving or raising SettingChanged.</summary>
+        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, T value, ConfigDescription description)
+            : base(configFile, definition, description, defaultValue) => this.value = Hold(value);
 
         public override Type SettingType => typeof(T);
 

@@ -109,8 +109,10 @@ namespace UnityEngine
         public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float value) ? value : 0f;
         public void Clear() => floats.Clear();
 
-        internal void GetPropertyBlockInto(MaterialPropertyBlock other)
+        /// <summary>Replaces the other block's values with this one's.</summary>
+        internal void CopyTo(MaterialPropertyBlock other)
         {
+            other.Clear();
             foreach (KeyValuePair<int, float> pair in floats) { other.floats[pair.Key] = pair.Value; }
         }
     }
@@ -135,17 +137,13 @@ namespace UnityEngine
 
         public bool HasPropertyBlock() => !properties.isEmpty;
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            properties.Clear();
-            this.properties.GetPropertyBlockInto(properties);
-        }
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => this.properties.CopyTo(properties);
 
         /// <summary>Null clears the renderer's block.</summary>
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
-            this.properties.Clear();
-            if (properties != null) { properties.GetPropertyBlockInto(this.properties); }
+            if (properties == null) { this.properties.Clear(); }
+            else { properties.CopyTo(this.properties); }
         }
     }
 
