@@ -1,4 +1,3 @@
-using System;
 using Brateria.Shared;
 using RoR2;
 using UnityEngine;

@@ -1,14 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
-using BepInEx.Bootstrap;
 using Brateria.Shared;
-using RiskOfOptions;
-using RiskOfOptions.OptionConfigs;
-using RiskOfOptions.Options;
 using UnityEngine;
 
 namespace OverlayLayerFix
@@ -20,9 +12,9 @@ namespace OverlayLayerFix
     /// shells, a mask that hides the overlay behind geometry closer to the
     /// camera), so stacked overlays draw as one clean layer.
     /// </summary>
-    [global::BepInEx.BepInPlugin(GUID, NAME, VERSION)]
-    [global::BepInEx.BepInDependency(RooPage.GUID, BepInDependency.DependencyFlags.SoftDependency)]
-    public sealed class Plugin : global::BepInEx.BaseUnityPlugin
+    [BepInPlugin(GUID, NAME, VERSION)]
+    [BepInDependency(RooPage.GUID, BepInDependency.DependencyFlags.SoftDependency)]
+    public sealed class Plugin : BaseUnityPlugin
     {
         // Identity, read by tooling and the Thunderstore workflow.
         public const string GUID    = "com.Brateria.OverlayLayerFix";
@@ -52,7 +44,7 @@ namespace OverlayLayerFix
             }
 
             // Info.Location is the dll path; the page icon is looked up next to it.
-            string folder = System.IO.Path.GetDirectoryName(Info.Location);
+            string folder = Path.GetDirectoryName(Info.Location);
             RooPage.TryRegister(() => RiskOfOptionsCompat.Register(folder));
 
             Log.Info($"{NAME} {VERSION} ready.");

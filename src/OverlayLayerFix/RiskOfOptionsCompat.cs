@@ -1,8 +1,5 @@
 using System.Runtime.CompilerServices;
-using BepInEx.Configuration;
 using Brateria.Shared;
-using RiskOfOptions.OptionConfigs;
-using RiskOfOptions.Options;
 
 namespace OverlayLayerFix
 {
