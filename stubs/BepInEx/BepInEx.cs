@@ -46,9 +46,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
         public string Location { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -66,7 +64,7 @@ namespace BepInEx
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine("BepInEx", "config", metadata.GUID + ".cfg"), true);
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location, Instance = this };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
         }
     }
 }
